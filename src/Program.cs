@@ -60,6 +60,7 @@ namespace Padre
                 // The first argument is both the pipe name and the prefix of the status file
                 // names.
                 nombrePipe = arguments[1];
+                pipas();
             }
 
            
@@ -219,6 +220,7 @@ namespace Padre
                 proceso.WaitForExit();
                 ficherohijo_limpiar(); //le dejo el fichero limpio para que no lo lea nada mas entrar
                 proceso.Start();
+                ultimotiempoVIVO = DateTime.Now;
             }
         }
         
@@ -337,6 +339,11 @@ namespace Padre
 
         public static void escribir_log(string mensaje_recibido)
         {
+            try
+            {
+                File.AppendAllText(dir_config + "/" + nombrePipe + fichero_pipe_padre_log, DateTime.Now + " " + mensaje_recibido + Environment.NewLine);
+            }
+            catch { }
         }
 
     }
