@@ -78,6 +78,7 @@ namespace Padre.Tests
             {
                 try { Process.GetProcessById(p.Pid).Kill(); } catch { }
             }
+            Padre.WaitForExit();
             File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + Nombre));
             Directory.Delete(Home, true);
         }
