@@ -44,9 +44,9 @@ namespace Padre
             {
                 if (indicadorArgumentos != 0)
                 {
-                    // Every argument after the executable path is passed on to the child, with a
-                    // trailing space. For example, "abc -x" becomes "abc -x ".
-                    Argumentos = Argumentos+Argumento + " ";
+                    // Every argument after the executable path is passed on to the child in quotes,
+                    // with a trailing space. For example, "abc -x" becomes "\"abc\" \"-x\" ".
+                    Argumentos = Argumentos+"\""+Argumento + "\" ";
                 }
                 indicadorArgumentos++;
                 
@@ -216,7 +216,8 @@ namespace Padre
             if ((now - ultimotiempoVIVO).TotalMinutes > 3)
             {
                 escribir_log("mas de 3 minutos");
-                proceso.Kill();
+                // A child that has already ended (crashed or killed by a command) is only started again.
+                if (!proceso.HasExited) proceso.Kill();
                 proceso.WaitForExit();
                 ficherohijo_limpiar(); //le dejo el fichero limpio para que no lo lea nada mas entrar
                 proceso.Start();

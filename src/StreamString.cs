@@ -28,7 +28,14 @@ namespace Padre
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             byte[] inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // The text may arrive in pieces, so read until all len bytes are in.
+            int leidos = 0;
+            while (leidos < len)
+            {
+                int n = ioStream.Read(inBuffer, leidos, len - leidos);
+                if (n == 0) throw new EndOfStreamException();
+                leidos += n;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }

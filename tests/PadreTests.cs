@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -104,8 +105,12 @@ namespace Padre.Tests
         public void Sin_VIVO_en_tres_minutos_el_hijo_se_reinicia_una_vez()
         {
             using var e = new Ejecucion();
-            int hijo = e.Hijo();
+            using var caido = new Ejecucion();
+            int hijo = e.Hijo(), hijoCaido = caido.Hijo();
+            // A child that has already ended is started again too.
+            Process.GetProcessById(hijoCaido).Kill();
             int nuevo = e.Hijo(hijo, 200);
+            caido.Hijo(hijoCaido, 10);
             Thread.Sleep(8000);
             Assert.Equal(new[] { nuevo }, e.Hijos().Select(h => h.Pid));
         }
