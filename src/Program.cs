@@ -115,12 +115,12 @@ namespace Padre
             string text = "";
 
             // Starts above the 10-second limit, so a failed timestamp read skips the file check.
-            double sumador = 1000;
+            double segundos = 1000;
             try
             {
                 DateTime fechaFichero = File.GetLastWriteTime(dir_config + "/" + nombrePipe + fichero_pipe_hijo);
-                sumador = (now - fechaFichero).TotalSeconds;
-                escribir_log("segundos:" + sumador);
+                segundos = (now - fechaFichero).TotalSeconds;
+                escribir_log("segundos:" + segundos);
             }
             catch
             {
@@ -129,7 +129,7 @@ namespace Padre
 
             // The file is read only if it was written in the last 10 seconds. For example, a file
             // written 12 s ago is skipped, but the three-minute check below still runs.
-            if (!(sumador > 10))
+            if (!(segundos > 10))
             {
                 try
                 {
