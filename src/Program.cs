@@ -129,7 +129,7 @@ namespace Padre
 
             // The file is read only if it was written in the last 10 seconds. For example, a file
             // written 12 s ago is skipped, but the three-minute check below still runs.
-            if (!(segundos > 10))
+            if (segundos <= 10)
             {
                 try
                 {
