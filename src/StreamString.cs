@@ -47,7 +47,7 @@ namespace Padre
             // Text over 65535 bytes is cut to fit the 16-bit prefix.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
